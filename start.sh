@@ -12,13 +12,16 @@ for file in .run/*.pid; do
     fi
 done
 dotnet build src -nologo -v q
+dotnet build stubs/SqlServer -nologo -v q
 service mariadb status > /dev/null || service mariadb start
 mariadb -u root < db/simun.sql
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll > .run/sqlserver.log 2>&1 &
+echo $! > .run/sqlserver.pid
 fastcgi-mono-server4 /applications=/:"$PWD/src" /socket=tcp:127.0.0.1:9000 > .run/fastcgi.log 2>&1 &
 echo $! > .run/fastcgi.pid
 nginx -p "$PWD" -c "$PWD/nginx.conf" >> .run/nginx.log 2>&1 &
 for i in $(seq 60); do
-    curl -sf "http://127.0.0.1:8080/simunWebService.asmx?WSDL" > /dev/null && exit 0
+    curl -sf "http://127.0.0.1:8080/simunWebService.asmx?WSDL" > /dev/null && (echo > /dev/tcp/127.0.0.1/1433) 2> /dev/null && exit 0
     sleep 1
 done
 echo "the service did not answer: see .run/*.log" >&2
