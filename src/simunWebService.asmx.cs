@@ -48,7 +48,7 @@ namespace webTellalixService
                 }
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(71).ToString();
+                string resultado = sb.Substring(49).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -67,7 +67,7 @@ namespace webTellalixService
                 dataSet.Tables.Add(table);
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(15).ToString();
+                string resultado = sb.Substring(17).ToString();
                 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -107,7 +107,7 @@ namespace webTellalixService
                 }
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(71).ToString();
+                string resultado = sb.Substring(49).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -127,7 +127,7 @@ namespace webTellalixService
                 dataSet.Tables.Add(table);
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(15).ToString();
+                string resultado = sb.Substring(17).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -166,7 +166,7 @@ namespace webTellalixService
                 }
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(71).ToString();
+                string resultado = sb.Substring(49).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -186,7 +186,7 @@ namespace webTellalixService
                 dataSet.Tables.Add(table);
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(15).ToString();
+                string resultado = sb.Substring(17).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -225,7 +225,7 @@ namespace webTellalixService
                 }
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(71).ToString();
+                string resultado = sb.Substring(49).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -245,7 +245,7 @@ namespace webTellalixService
                 dataSet.Tables.Add(table);
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(15).ToString();
+                string resultado = sb.Substring(17).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -284,7 +284,7 @@ namespace webTellalixService
                 }
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(71).ToString();
+                string resultado = sb.Substring(49).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -304,7 +304,7 @@ namespace webTellalixService
                 dataSet.Tables.Add(table);
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(15).ToString();
+                string resultado = sb.Substring(17).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
@@ -346,7 +346,6 @@ namespace webTellalixService
                     newRow["hasError"] = true;
                     newRow["ErrorDetallado"] = "La búsqueda no obtuvo ningún resultado...";
                     newRow["totalOrdenPago"] = total;
-                    dataSet.Tables[0].Rows.Add(newRow);
                 }
                 else
                 {
@@ -380,7 +379,6 @@ namespace webTellalixService
                             newRow["totalOrdenPago"] = total;
                             newRow["hasError"] = true;
                             newRow["ErrorDetallado"] = errorMsg;
-                            dataSet.Tables[0].Rows.Add(newRow);
 
                             break;
                         }
@@ -389,14 +387,14 @@ namespace webTellalixService
 
                     newRow["totalOrdenPago"] = total;
                     newRow["ordenPago"] = numTram0;
-                    newRow["ErrorDetallado"] = "";
+                    newRow["ErrorDetallado"] = errorMsg;
                 }
 
                 table.Rows.Add(newRow);
                 dataSet.Tables.Add(table);
 
                 string sb = JsonConvert.SerializeObject(dataSet, Formatting.Indented);
-                string resultado = sb.Substring(71).ToString();
+                string resultado = sb.Substring(19).ToString();
 
                 resultado = resultado.Remove(resultado.Length - 5);
                 return resultado;
