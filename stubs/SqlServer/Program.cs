@@ -185,8 +185,8 @@ async Task<byte[]> Rpc(byte[] data)
 // TYPE_INFO of a result column, from the type of its values: bit, bigint, float or nvarchar(4000).
 byte[] TypeOf(Type type) =>
     type == typeof(bool) ? new byte[] { 0x68, 1 }
-    : type.IsPrimitive && type != typeof(float) && type != typeof(double) ? new byte[] { 0x26, 8 }
     : type == typeof(float) || type == typeof(double) || type == typeof(decimal) ? new byte[] { 0x6D, 8 }
+    : type.IsPrimitive ? new byte[] { 0x26, 8 }
     : nvarchar;
 
 static void Value(BinaryWriter w, byte[] type, object value)
