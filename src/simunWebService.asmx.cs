@@ -428,7 +428,10 @@ namespace webTellalixService
             foreach (var item in data) {
                 if (item.Value.ToString().Contains('{'))
                 {
-                    obj.Add(item.Key, phpArray(item.Value.ToString().Replace("[", "").Replace("]", "")));
+                    //Un arreglo de un objeto se toma como el objeto; uno de varios, con sus índices como llaves, como en PHP
+                    JArray list = item.Value as JArray;
+                    JToken value = list == null ? item.Value : list.Count == 1 ? list[0] : new JObject(list.Select((o, i) => new JProperty(i.ToString(), o)));
+                    obj.Add(item.Key, phpArray(value.ToString()));
                 }
                 else {
                     obj.Add(item.Key, item.Value.ToString());
