@@ -426,11 +426,11 @@ namespace webTellalixService
             Dictionary<string,object> obj = new Dictionary<string, object>();
             JObject data = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(array);
             foreach (var item in data) {
-                if (item.Value.ToString().Contains('{'))
+                if (item.Value is JContainer && item.Value.ToString().Contains('{'))
                 {
                     //Un arreglo de un objeto se toma como el objeto; uno de varios, con sus índices como llaves, como en PHP
                     JArray list = item.Value as JArray;
-                    JToken value = list == null ? item.Value : list.Count == 1 ? list[0] : new JObject(list.Select((o, i) => new JProperty(i.ToString(), o)));
+                    JToken value = list == null ? item.Value : list.Count == 1 && list[0] is JObject ? list[0] : new JObject(list.Select((o, i) => new JProperty(i.ToString(), o)));
                     obj.Add(item.Key, phpArray(value.ToString()));
                 }
                 else {
