@@ -328,7 +328,7 @@ namespace webTellalixService
                 string numTram = parameters.numTram.ToString();
                 string resp = parameters.resp.ToString();
 
-                string numTram0 = folioOrdenPago(resp);
+                string folio = folioOrdenPago(resp);
 
                 double total = 0.0;
                 DataSet dataSet = new DataSet();
@@ -341,7 +341,7 @@ namespace webTellalixService
 
                 DataRow newRow = table.NewRow();
 
-                if (numTram0 == "0")
+                if (folio == "0")
                 {
                     newRow["hasError"] = true;
                     newRow["ErrorDetallado"] = "La búsqueda no obtuvo ningún resultado...";
@@ -371,7 +371,7 @@ namespace webTellalixService
 
                         total += importe;
 
-                        mTableAdapter.Insert(fechaAbono, fechaVenci, numTram0, nombre, direccion, ciudad, desc, rfc, id, sub,
+                        mTableAdapter.Insert(fechaAbono, fechaVenci, folio, nombre, direccion, ciudad, desc, rfc, id, sub,
                             u, p, importe, r1, resp, concepto, numTram, colonia, "insert", ref msg, ref wasError, ref index, ref errorMsg);
 
                         if (wasError.Value)
@@ -386,7 +386,7 @@ namespace webTellalixService
                     }
 
                     newRow["totalOrdenPago"] = total;
-                    newRow["ordenPago"] = numTram0;
+                    newRow["ordenPago"] = folio;
                     newRow["ErrorDetallado"] = errorMsg;
                 }
 
