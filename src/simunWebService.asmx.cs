@@ -364,15 +364,15 @@ namespace webTellalixService
                         var id = con.con.ToString();
                         var sub = con.subcon.ToString();
                         var desc = con.desccon.ToString();
-                        var u = double.Parse(con.cantidad.ToString());
-                        var p = double.Parse(con.cantidad2.ToString());
-                        var r1 = double.Parse(con.pRecargos.ToString());
+                        var cantidad = double.Parse(con.cantidad.ToString());
+                        var cantidad2 = double.Parse(con.cantidad2.ToString());
+                        var pRecargos = double.Parse(con.pRecargos.ToString());
                         var importe = double.Parse(con.importe.ToString());
 
                         total += importe;
 
                         mTableAdapter.Insert(fechaAbono, fechaVenci, folio, nombre, direccion, ciudad, desc, rfc, id, sub,
-                            u, p, importe, r1, resp, concepto, numTram, colonia, "insert", ref msg, ref wasError, ref index, ref errorMsg);
+                            cantidad, cantidad2, importe, pRecargos, resp, concepto, numTram, colonia, "insert", ref msg, ref wasError, ref index, ref errorMsg);
 
                         if (wasError.Value)
                         {
