@@ -453,7 +453,7 @@ namespace webTellalixService
 
             string folio = "0";
 
-            webTellalixService.DataSet.ordenPagoGeneraFolioDataTable folioNum = folioTableAdapter.GetData(resp, ref msg, ref wasError, ref index, ref errorMsg);
+            folioTableAdapter.GetData(resp, ref msg, ref wasError, ref index, ref errorMsg);
 
             if (!wasError.Value)
             {
